@@ -35,6 +35,7 @@ namespace ExchMailAuditCS.Tests
             Assert.True(csWrong.m_CExchAuditError.HasError);
             Assert.Contains("Access is denied", csWrong.m_CExchAuditError.Error.Message);
 
+            csAudit.m_CExchAuditError = csWrong.m_CExchAuditError;
             Assert.True(csAudit.ValidateCredentials());
             Assert.Null(csAudit.m_CExchAuditError);
         }
