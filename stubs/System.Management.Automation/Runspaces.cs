@@ -1,6 +1,7 @@
 // Stand-in for PowerShell remoting to Exchange Online (System.Management.Automation.Runspaces): a
-// runspace opened on a WSManConnectionInfo checks its login against the tenant of CTenant, and its
-// pipeline runs the Exchange commands there. It holds only the members that this project calls.
+// runspace opened on a WSManConnectionInfo checks its login against the tenant of CTenant and holds
+// one of its sessions until it is closed, and its pipeline runs the Exchange commands there. It
+// holds only the members that this project calls.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
@@ -70,6 +71,10 @@ namespace System.Management.Automation.Runspaces
         }
         public void Close()
         {
+            if (m_csConnectionInfo != null && RunspaceStateInfo.State == RunspaceState.Opened)
+            {
+                CTenant.Current.CloseSession();
+            }
             RunspaceStateInfo.State = RunspaceState.Closed;
         }
         public void Dispose()

@@ -18,6 +18,11 @@ namespace System.Management.Automation.Runspaces
         public List<CMailbox> Mailboxes { get; set; }
         public List<CAuditEntry> AdminAuditLog { get; set; }
 
+        // Remote sessions open now. Exchange Online lets an admin hold three at once, and this
+        // tenant has one admin, so a session that is never closed takes one of the three.
+        private int m_nOpenSessions;
+
+        // Checks the login and opens a session for it.
         internal void CheckLogin(string strHost, PSCredential csCredential)
         {
             string strPassword = new NetworkCredential("", csCredential.Password).Password;
@@ -25,6 +30,16 @@ namespace System.Management.Automation.Runspaces
             {
                 throw new InvalidOperationException("Connecting to remote server " + strHost + " failed: Access is denied.");
             }
+            if (m_nOpenSessions >= 3)
+            {
+                throw new InvalidOperationException("Connecting to remote server " + strHost + " failed: the maximum of 3 open sessions is reached.");
+            }
+            m_nOpenSessions++;
+        }
+
+        internal void CloseSession()
+        {
+            m_nOpenSessions--;
         }
 
         internal List<PSObject> Invoke(Command csCommand, string strCaller)
