@@ -421,11 +421,12 @@ namespace ExchMailAuditCS
             Runspace csRunspace = RunspaceFactory.CreateRunspace(csWSMan);
             try
             {
-                // If Open fails, the runspace is not disposed before the rethrow.
+                // If Open fails, the runspace is disposed before the rethrow.
                 csRunspace.Open();
             }
             catch (Exception ex)
             {
+                csRunspace.Dispose();
                 String strExceptionMessage = ex.Message;
                 throw new Exception(strExceptionMessage);
             }
@@ -439,9 +440,20 @@ namespace ExchMailAuditCS
             csPipeline.Commands.Add(csCommand);
 
             //Execute the Search-AdminAuditLog command
-            Collection<PSObject> results = csPipeline.Invoke();
+            Collection<PSObject> results;
+            try
+            {
+                results = csPipeline.Invoke();
+            }
+            catch (Exception)
+            {
+                // If Invoke throws, the pipeline and runspace are disposed before the rethrow.
+                csPipeline.Dispose();
+                csRunspace.Dispose();
+                throw;
+            }
             // The results are already materialised, so disposing the runspace before using them is
-            // fine. If Invoke throws, though, the runspace and pipeline are not disposed.
+            // fine.
             csRunspace.Dispose();
             csRunspace = null;
             //Stop the pipeline, cleanup, and close the runspace

@@ -84,7 +84,12 @@ namespace ExchMailAuditCS.Tests
             List<PSObject> lstPast = csAudit.GetExchAuditLogReports(strAdmin, strPassword, "2026-01-01", "2026-02-01");
             Assert.Equal("adele@audittenant.onmicrosoft.com", Assert.Single(lstPast).Properties["ObjectModified"].Value);
 
-            Assert.ThrowsAny<Exception>(() => csAudit.GetExchAuditLogReports(strAdmin, strPassword, "not a date", strTo));
+            // A failed search closes its session, so the tenant's three sessions stay free.
+            for (int nTry = 0; nTry < 3; nTry++)
+            {
+                Assert.ThrowsAny<Exception>(() => csAudit.GetExchAuditLogReports(strAdmin, strPassword, "not a date", strTo));
+            }
+            Assert.True(csAudit.ValidateCredentials());
         }
 
         [Fact]
