@@ -66,6 +66,7 @@ namespace System.Management.Automation.Runspaces
             if (m_csConnectionInfo != null)
             {
                 CTenant.Current.CheckLogin(m_csConnectionInfo.ConnectionUri.Host, m_csConnectionInfo.Credential);
+                CTenant.Current.OpenSession(m_csConnectionInfo.ConnectionUri.Host);
             }
             RunspaceStateInfo.State = RunspaceState.Opened;
         }

@@ -22,7 +22,6 @@ namespace System.Management.Automation.Runspaces
         // tenant has one admin, so a session that is never closed takes one of the three.
         private int m_nOpenSessions;
 
-        // Checks the login and opens a session for it.
         internal void CheckLogin(string strHost, PSCredential csCredential)
         {
             string strPassword = new NetworkCredential("", csCredential.Password).Password;
@@ -30,6 +29,10 @@ namespace System.Management.Automation.Runspaces
             {
                 throw new InvalidOperationException("Connecting to remote server " + strHost + " failed: Access is denied.");
             }
+        }
+
+        internal void OpenSession(string strHost)
+        {
             if (m_nOpenSessions >= 3)
             {
                 throw new InvalidOperationException("Connecting to remote server " + strHost + " failed: the maximum of 3 open sessions is reached.");
