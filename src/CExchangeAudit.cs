@@ -91,8 +91,7 @@ namespace ExchMailAuditCS
         {
             try
             {
-                String strFilename = "";
-                strFilename = AlterUrlToFileName(ExecutionPath);
+                String strFilename = AlterUrlToFileName(ExecutionPath);
                 if (!string.IsNullOrEmpty(strFilename))
                 {
                     strFilename = strFilename + @"\ExchvalidLog.txt";
@@ -107,8 +106,7 @@ namespace ExchMailAuditCS
 
                 if (!System.IO.File.Exists(strFilename))
                 {
-                    var myFile = System.IO.File.Create(strFilename);
-                    myFile.Dispose();
+                    System.IO.File.Create(strFilename).Dispose();
                 }
                 TextWriter tsw = new StreamWriter(strFilename, true);
                 tsw.WriteLine(DateTime.Now.ToString() + "   " + errLog);
@@ -130,13 +128,10 @@ namespace ExchMailAuditCS
                 // Clears any error from an earlier call, so HasError reflects only this call.
                 m_CExchAuditError = null;
 
-                string strDomainType = m_strDomainName;
-                string username = m_strUserName;
-                string password = m_strPassword;
                 string strErrorMessage = "";
 
                 CMailboxEnumerator mbEnumerator = new CMailboxEnumerator();
-                blnIsValidcredential = mbEnumerator.CheckCredential(strDomainType, username, password, ref strErrorMessage);
+                blnIsValidcredential = mbEnumerator.CheckCredential(m_strDomainName, m_strUserName, m_strPassword, ref strErrorMessage);
                 if (!blnIsValidcredential)
                 {
                     m_CExchAuditError = new CExchAuditError();
@@ -193,8 +188,7 @@ namespace ExchMailAuditCS
                 csRunspace.Dispose();
                 csRunspace = null;
 
-                string strExceptionMessage = csException.Message;
-                throw new Exception(strExceptionMessage);
+                throw new Exception(csException.Message);
             }
             try
             {
@@ -223,8 +217,7 @@ namespace ExchMailAuditCS
                 csRunspace.Dispose();
                 csRunspace = null;
 
-                string strExceptionMessage = csException.Message;
-                throw new Exception(strExceptionMessage);
+                throw new Exception(csException.Message);
             }
             return true;
         }
@@ -244,8 +237,7 @@ namespace ExchMailAuditCS
                 csPassword.AppendChar(c);
             }
             PSCredential csCredential = new PSCredential(this.m_strUserName, csPassword);
-            Uri csUri = null;
-            WSManConnectionInfo csWSMan = null;
+            Uri csUri;
 
             // m_strServerType is always empty here, so this branch is never taken and the cloud
             // endpoint with Basic authentication is used.
@@ -258,7 +250,7 @@ namespace ExchMailAuditCS
                 csUri = new Uri("https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0");
             }
 
-            csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
+            WSManConnectionInfo csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
 
             if (m_strServerType == "Exch_Server")
             {
@@ -315,15 +307,11 @@ namespace ExchMailAuditCS
         {
 
             m_CExchAuditError = null;
-            String strServerType = this.m_strDomainName;
-            String strUsername = this.m_strUserName;
-            String strPassword = this.m_strPassword;
-
             List<Tuple<string, string, string>> lstMailboxes = new List<Tuple<string, string, string>>();
             string strErrorMessage = "";
 
             CMailboxEnumerator mbEnumerator = new CMailboxEnumerator();
-            bool retVal = mbEnumerator.GetMailboxList(strServerType, strUsername, strPassword, ref lstMailboxes, ref strErrorMessage);
+            bool retVal = mbEnumerator.GetMailboxList(m_strDomainName, m_strUserName, m_strPassword, ref lstMailboxes, ref strErrorMessage);
             if (!retVal)
             {
                 m_CExchAuditError = new CExchAuditError();
@@ -350,12 +338,8 @@ namespace ExchMailAuditCS
                     csPassword.AppendChar(c);
                 }
                 PSCredential csCredential = new PSCredential(this.m_strUserName, csPassword);
-                Uri csUri = null;
-                WSManConnectionInfo csWSMan = null;
-                csUri = new Uri("https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0");
-
-
-                csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
+                Uri csUri = new Uri("https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0");
+                WSManConnectionInfo csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
 
                 csWSMan.AuthenticationMechanism = AuthenticationMechanism.Basic;
 
@@ -406,12 +390,8 @@ namespace ExchMailAuditCS
                 csPassword.AppendChar(c);
             }
             PSCredential csCredential = new PSCredential(strUserName, csPassword);
-            Uri csUri = null;
-            WSManConnectionInfo csWSMan = null;
-            csUri = new Uri("https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0");
-
-
-            csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
+            Uri csUri = new Uri("https://ps.outlook.com/PowerShell-LiveID?PSVersion=2.0");
+            WSManConnectionInfo csWSMan = new WSManConnectionInfo(csUri, "http://schemas.microsoft.com/powershell/Microsoft.Exchange", csCredential);
 
 
             csWSMan.AuthenticationMechanism = AuthenticationMechanism.Basic;
@@ -427,8 +407,7 @@ namespace ExchMailAuditCS
             catch (Exception ex)
             {
                 csRunspace.Dispose();
-                String strExceptionMessage = ex.Message;
-                throw new Exception(strExceptionMessage);
+                throw new Exception(ex.Message);
             }
             Pipeline csPipeline = csRunspace.CreatePipeline();
             //Creates a pipeline which we can use to issue commands
@@ -459,8 +438,7 @@ namespace ExchMailAuditCS
             //Stop the pipeline, cleanup, and close the runspace
             csPipeline.Stop();
             csPipeline.Dispose();
-            List<PSObject> list = results.ToList();
-            return list;
+            return results.ToList();
 
 
         }
