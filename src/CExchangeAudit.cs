@@ -50,7 +50,7 @@ namespace ExchMailAuditCS
 
                 long longFileLength = csFileInfo.Length;
                 // 1048576  means representation of 1MB converted into byte. // Or 1 MB = 1048576 bytes
-                doubleFileSize = (((float)longFileLength / (float)1024) / (float)1024);
+                doubleFileSize = (float)longFileLength / 1024 / 1024;
 
 
             }
@@ -75,7 +75,7 @@ namespace ExchMailAuditCS
         public static string AlterUrlToFileName(string urlString)
         {
             string str_FilePath = urlString;
-            if (urlString.ToLower().Contains("\\"))
+            if (urlString.Contains("\\"))
             {
                 int nLastIndex = urlString.LastIndexOf("\\");
                 str_FilePath = urlString.Substring(0, nLastIndex);
