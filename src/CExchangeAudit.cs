@@ -74,13 +74,13 @@ namespace ExchMailAuditCS
         /// </summary>
         public static string AlterUrlToFileName(string urlString)
         {
-            string str_FilePath = urlString;
+            string strFolderPath = urlString;
             if (urlString.Contains("\\"))
             {
                 int nLastIndex = urlString.LastIndexOf("\\");
-                str_FilePath = urlString.Substring(0, nLastIndex);
+                strFolderPath = urlString.Substring(0, nLastIndex);
             }
-            return str_FilePath;
+            return strFolderPath;
         }
 
         /// <summary>

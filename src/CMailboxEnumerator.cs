@@ -32,7 +32,7 @@ namespace WebHook2019
             return true;
         }
 
-        public bool GetMailboxList(string strServerType, string strUserName, string strPassword, ref List<Tuple<string, string, string>> lstMailboxes, ref string strErrorMessage)
+        public bool GetMailboxList(string strDomainType, string strUserName, string strPassword, ref List<Tuple<string, string, string>> lstMailboxes, ref string strErrorMessage)
         {
             try
             {
